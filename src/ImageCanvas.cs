@@ -134,11 +134,12 @@ namespace ImageEdit
         #region paint
 
         /// <summary>
-        /// Loads the picture again when it was changed, or when the canvas has another size now.
+        /// Loads the picture again when it was changed, when the canvas has another size now, or
+        /// when a metafile has come from the clipboard.
         /// </summary>
         public void PrePainter()
         {
-            if (imageWasChanged || imageEo == null || (!isEMF && imageEo.Size != this.Size))
+            if (imageWasChanged || imageEo == null || (isEMF ? imageEo != metafileEo : imageEo.Size != this.Size))
             {
                 imageEo = LoadImage(imageFilePath);
             }
