@@ -469,7 +469,7 @@ namespace ImageEdit
                 {
                     canv.editAble = false;
                     canv.imageFileName = System.IO.Path.GetRandomFileName();
-                    canv.imageFileName = canv.imageFileName.Substring(0, canv.imageFileName.Length - 7) + canv.f_extension;
+                    canv.imageFileName = canv.imageFileName.Substring(0, canv.imageFileName.Length - 7);
                     this.canv.imageFilePath = Path.Combine(GlobalTools.workingFolder, canv.imageFileName);
                     this.canv.renderPath = System.IO.Path.ChangeExtension(canv.imageFilePath, Path.GetExtension(canv.renderPath));
                     //set PNG for manual change
