@@ -652,7 +652,7 @@ namespace ImageEdit
             }
             catch (Exception ex)
             {
-
+                MessageBox.Show("Error: Could not evaluate the image. Original error: " + ex.Message);
             }
             //refresh image
             if (this.canv.imageWasChanged == true)

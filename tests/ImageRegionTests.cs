@@ -6,6 +6,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Windows.Forms;
 using System.Xml;
 using SMath.Controls;
 using SMath.Manager;
@@ -59,12 +60,23 @@ namespace ImageEdit.Tests
             string path = WritePicture("a.png", 30, 20, Color.Red);
             Evaluate(region, "\"a.png\"");
 
+            // Only the broken input is an error, and it is shown in a message box.
+            int messages = 0;
+            Timer answer = new Timer { Interval = 300 };
+            answer.Tick += delegate
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                { messages++; box.Close(); }
+            };
+            answer.Start();
             foreach (string input in new[] { "\"missing.png\"", "\"no extension\"", "", "[1, 2" })
             {
                 Evaluate(region, input);
                 Assert.Equal(path, region.GetCanvas().imageFilePath);
                 Assert.Equal(30, region.GetCanvas().OLDwidth);
             }
+            answer.Stop();
+            Assert.Equal(1, messages);
         }
 
         [Fact]
