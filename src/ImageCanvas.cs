@@ -75,26 +75,35 @@ namespace ImageEdit
 
             Bitmap picture;
             string extension = Path.GetExtension(path).ToLowerInvariant();
-            if (File.Exists(path) && rasterExtensions.Contains(extension))
+            try
             {
-                picture = readBitmap(path);
-            }
-            else if (File.Exists(path) && (extension == ".svg" || extension == ".svgz"))
-            {
-                using (Stream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                using (Stream svgStream = extension == ".svgz" ? new GZipStream(fs, CompressionMode.Decompress) : fs)
+                if (File.Exists(path) && rasterExtensions.Contains(extension))
                 {
-                    picture = SvgDocument.Open<SvgDocument>(svgStream).Draw();
+                    picture = readBitmap(path);
+                }
+                else if (File.Exists(path) && (extension == ".svg" || extension == ".svgz"))
+                {
+                    using (Stream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                    using (Stream svgStream = extension == ".svgz" ? new GZipStream(fs, CompressionMode.Decompress) : fs)
+                    {
+                        picture = SvgDocument.Open<SvgDocument>(svgStream).Draw();
+                    }
+                }
+                else if (File.Exists(renderPath))
+                {
+                    // The render is saved with the worksheet.
+                    picture = readBitmap(renderPath);
+                    renderToXml = true;
+                }
+                else
+                {
+                    picture = new Bitmap(Properties.Resources.init);
                 }
             }
-            else if (File.Exists(renderPath))
+            catch (Exception)
             {
-                // The render is saved with the worksheet.
-                picture = readBitmap(renderPath);
-                renderToXml = true;
-            }
-            else
-            {
+                // A file that cannot be drawn, such as one that an outside program is still
+                // writing, shows the placeholder.
                 picture = new Bitmap(Properties.Resources.init);
             }
 

@@ -51,6 +51,11 @@ namespace ImageEdit.Tests
             Evaluate(region, "\"" + absolute + "\"");
             Assert.Equal(absolute, region.GetCanvas().imageFilePath);
             Assert.Equal(34, region.GetCanvas().OLDheight);
+
+            // A file that is no picture, such as one still being written, shows the placeholder.
+            File.WriteAllText(Path.Combine(worksheetFolder, "broken.png"), "no picture");
+            Evaluate(region, "\"broken.png\"");
+            Assert.Equal(Properties.Resources.init.Size, new Size(region.GetCanvas().OLDwidth, region.GetCanvas().OLDheight));
         }
 
         [Fact]
