@@ -549,7 +549,7 @@ namespace ImageEdit
                                     Int32 rowStart = i * widthPerRow;
                                     for (Int32 j = 0; j < width; j++)
                                     {
-                                        byte rB = (byte)(r.unit[i, j].obj.ToDouble());
+                                        byte R_Pixel = (byte)(r.unit[i, j].obj.ToDouble());
                                         byte G_Pixel = (byte)(G.unit[i, j].obj.ToDouble());
                                         byte B_Pixel = (byte)(B.unit[i, j].obj.ToDouble());
                                         byte A = Convert.ToByte(255);
@@ -557,7 +557,7 @@ namespace ImageEdit
                                         Int32 pixelStart = rowStart + (j * 4);
                                         dBitmap.Bits[pixelStart] = PremultiplyAlpha(B_Pixel, A);
                                         dBitmap.Bits[pixelStart + 1] = PremultiplyAlpha(G_Pixel, A);
-                                        dBitmap.Bits[pixelStart + 2] = PremultiplyAlpha(rB, A);
+                                        dBitmap.Bits[pixelStart + 2] = PremultiplyAlpha(R_Pixel, A);
                                         dBitmap.Bits[pixelStart + 3] = A;
                                     }
                                 }
@@ -573,7 +573,7 @@ namespace ImageEdit
                                     Int32 rowStart = i * widthPerRow;
                                     for (Int32 j = 0; j < width; j++)
                                     {
-                                        byte rB = (byte)(r.unit[i, j].obj.ToDouble());
+                                        byte R_Pixel = (byte)(r.unit[i, j].obj.ToDouble());
                                         byte G_Pixel = (byte)(G.unit[i, j].obj.ToDouble());
                                         byte B_Pixel = (byte)(B.unit[i, j].obj.ToDouble());
                                         byte A_Pixel = (byte)(A.unit[i, j].obj.ToDouble());
@@ -581,7 +581,7 @@ namespace ImageEdit
                                         Int32 pixelStart = rowStart + (j * 4);
                                         dBitmap.Bits[pixelStart] = PremultiplyAlpha(B_Pixel, A_Pixel);
                                         dBitmap.Bits[pixelStart + 1] = PremultiplyAlpha(G_Pixel, A_Pixel);
-                                        dBitmap.Bits[pixelStart + 2] = PremultiplyAlpha(rB, A_Pixel);
+                                        dBitmap.Bits[pixelStart + 2] = PremultiplyAlpha(R_Pixel, A_Pixel);
                                         dBitmap.Bits[pixelStart + 3] = A_Pixel;
                                     }
                                 }
