@@ -508,7 +508,7 @@ namespace ImageEdit
                                         byte B = theColor;
                                         byte A = Convert.ToByte(255);
 
-                                        Int32 pixelStart = rowStart + (j * 4);
+                                        Int32 pixelStart = rowStart + (j * numPerPixel);
                                         dBitmap.Bits[pixelStart] = PremultiplyAlpha(B, A);
                                         dBitmap.Bits[pixelStart + 1] = PremultiplyAlpha(G, A);
                                         dBitmap.Bits[pixelStart + 2] = PremultiplyAlpha(theColor, A);
@@ -531,7 +531,7 @@ namespace ImageEdit
                                         byte B = theColor;
                                         byte A = (byte)(opacityPix.unit[i, j].obj.ToDouble());
 
-                                        Int32 pixelStart = rowStart + (j * 4);
+                                        Int32 pixelStart = rowStart + (j * numPerPixel);
                                         dBitmap.Bits[pixelStart] = PremultiplyAlpha(B, A);
                                         dBitmap.Bits[pixelStart + 1] = PremultiplyAlpha(G, A);
                                         dBitmap.Bits[pixelStart + 2] = PremultiplyAlpha(theColor, A);
@@ -554,7 +554,7 @@ namespace ImageEdit
                                         byte B_Pixel = (byte)(B.unit[i, j].obj.ToDouble());
                                         byte A = Convert.ToByte(255);
 
-                                        Int32 pixelStart = rowStart + (j * 4);
+                                        Int32 pixelStart = rowStart + (j * numPerPixel);
                                         dBitmap.Bits[pixelStart] = PremultiplyAlpha(B_Pixel, A);
                                         dBitmap.Bits[pixelStart + 1] = PremultiplyAlpha(G_Pixel, A);
                                         dBitmap.Bits[pixelStart + 2] = PremultiplyAlpha(R_Pixel, A);
@@ -578,7 +578,7 @@ namespace ImageEdit
                                         byte B_Pixel = (byte)(B.unit[i, j].obj.ToDouble());
                                         byte A_Pixel = (byte)(A.unit[i, j].obj.ToDouble());
 
-                                        Int32 pixelStart = rowStart + (j * 4);
+                                        Int32 pixelStart = rowStart + (j * numPerPixel);
                                         dBitmap.Bits[pixelStart] = PremultiplyAlpha(B_Pixel, A_Pixel);
                                         dBitmap.Bits[pixelStart + 1] = PremultiplyAlpha(G_Pixel, A_Pixel);
                                         dBitmap.Bits[pixelStart + 2] = PremultiplyAlpha(R_Pixel, A_Pixel);
