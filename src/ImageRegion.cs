@@ -246,7 +246,7 @@ namespace ImageEdit
                 canv.imageFileName = canv.imageFileName.Substring(0, canv.imageFileName.Length - 7);
                 canv.imageFileName = canv.imageFileName + System.IO.Path.GetExtension(reader.GetAttribute("filename"));
 
-                encodedLength = System.Convert.ToInt32(reader.GetAttribute("lenght") as string);	// int32  : lenght encoded
+                encodedLength = System.Convert.ToInt32(reader.GetAttribute("lenght"));	// int32  : lenght encoded
                 canv.width = System.Convert.ToInt32(reader.GetAttribute("width"));		// int32  : width
                 canv.height = System.Convert.ToInt32(reader.GetAttribute("height"));		// int32  : height
                 canv.option = reader.GetAttribute("option");					// string : option
@@ -361,7 +361,7 @@ namespace ImageEdit
 
         static byte PremultiplyAlpha(byte component, byte alpha)
         {
-            return (byte)((float)component * (float)alpha / 255 + 0.5f);
+            return (byte)((float)component * alpha / 255 + 0.5f);
         }
 
         #region calculation
@@ -452,9 +452,9 @@ namespace ImageEdit
 
                                 FileInfo filePathInformation = new FileInfo(this.canv.imageFilePath);
 
-                                if (canv.fileInfo != (filePathInformation.Name.ToString() + " | " + filePathInformation.CreationTimeUtc.ToString() + " | " + filePathInformation.LastWriteTimeUtc.ToString() + " | " + filePathInformation.Length.ToString()))
+                                if (canv.fileInfo != (filePathInformation.Name + " | " + filePathInformation.CreationTimeUtc.ToString() + " | " + filePathInformation.LastWriteTimeUtc.ToString() + " | " + filePathInformation.Length.ToString()))
                                 {
-                                    canv.fileInfo = filePathInformation.Name.ToString() + " | " + filePathInformation.CreationTimeUtc.ToString() + " | " + filePathInformation.LastWriteTimeUtc.ToString() + " | " + filePathInformation.Length.ToString();
+                                    canv.fileInfo = filePathInformation.Name + " | " + filePathInformation.CreationTimeUtc.ToString() + " | " + filePathInformation.LastWriteTimeUtc.ToString() + " | " + filePathInformation.Length.ToString();
                                     this.canv.imageWasChanged = true;
                                 }
 
@@ -506,7 +506,7 @@ namespace ImageEdit
                                         byte theColor = (byte)(r.unit[i, j].obj.ToDouble());
                                         byte G = theColor;
                                         byte B = theColor;
-                                        byte A = Convert.ToByte(255);
+                                        byte A = 255;
 
                                         Int32 pixelStart = rowStart + (j * numPerPixel);
                                         dBitmap.Bits[pixelStart] = PremultiplyAlpha(B, A);
@@ -552,7 +552,7 @@ namespace ImageEdit
                                         byte R_Pixel = (byte)(r.unit[i, j].obj.ToDouble());
                                         byte G_Pixel = (byte)(G.unit[i, j].obj.ToDouble());
                                         byte B_Pixel = (byte)(B.unit[i, j].obj.ToDouble());
-                                        byte A = Convert.ToByte(255);
+                                        byte A = 255;
 
                                         Int32 pixelStart = rowStart + (j * numPerPixel);
                                         dBitmap.Bits[pixelStart] = PremultiplyAlpha(B_Pixel, A);
